@@ -99,9 +99,9 @@ namespace XmlRciNetDemo
 				{
 					string sParStart = "<MDCode value=\"";
 					int start = Msg.IndexOf(sParStart,0);
-					// The search for ">" runs from start even when no MDCode tag was found; start
-					// is then -1 and IndexOf throws.
-					int end = Msg.IndexOf(">",start);
+					// Without an MDCode tag start is -1; end is then -1 too, so the message is
+					// passed over.
+					int end = start<0 ? -1 : Msg.IndexOf(">",start);
 					
 					if(end>start)
 					{

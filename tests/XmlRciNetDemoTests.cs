@@ -66,7 +66,7 @@ namespace XmlRciNetDemo.Tests
             program.StandardInput.Flush();
         }
 
-        static string ReadUntil(Process program, string text)
+        static void ReadUntil(Process program, string text)
         {
             string read = "";
             while (!read.Contains(text))
@@ -75,7 +75,6 @@ namespace XmlRciNetDemo.Tests
                 Assert.True(line != null, "ended without \"" + text + "\":\n" + read);
                 read += line + "\n";
             }
-            return read;
         }
 
         [Fact]

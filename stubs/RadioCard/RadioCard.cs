@@ -1,6 +1,6 @@
 // Plain stand-in for the radio card, which can't be had here: a small server on 127.0.0.1:PORT that
 // speaks the link's wire format (one message a line, UTF-8, "\n") and answers the commands that
-// XmlRciNetDemo sends. Its codes, parameters and results are made up; it decodes nothing.
+// XmlRciNetDemo sends. Its codes, parameters and results are made up: it receives no signal.
 // Start: mono RadioCard.exe PORT
 using System;
 using System.Collections.Generic;

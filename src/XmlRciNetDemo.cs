@@ -322,14 +322,20 @@ namespace XmlRciNetDemo
                 xmlRciNetDemo.xmlRciLink.Timeout += xmlRciNetDemo.TimeoutCallback;
 				// connect to the radio card
 				xformat = new XmlRciLink.XmlFormatting(false, false, XmlRciLink.XmlEncoding.UTF8, XmlRciLink.XmlEolType.LF);
-                // Connect returns before the link is up; ConnectedCallback sets Status once it is.
+                // Connect returns before the link is up; ConnectedCallback sets Status once it is,
+                // TimeoutCallback when the card can't be reached.
                 xmlRciNetDemo.xmlRciLink.Connect(args[0], args[1], "", "", ref xformat);
  
                 // Waiting for the answer of connect command
-                while (xmlRciNetDemo.Status != "connected")
+                while (xmlRciNetDemo.Status != "connected" && xmlRciNetDemo.Status != "timeout")
                 {
                     Thread.Sleep(100);
                 }  
+                if (xmlRciNetDemo.Status == "timeout")
+                {
+                    Console.WriteLine("Sorry, the radio card can't be reached.");
+                    return;
+                }
 
 				string temp;
 				switch(result)

@@ -36,16 +36,22 @@ namespace XmlRciNetDemo.Tests
             return Start("src/bin/Debug/net48/XmlRciNetDemo.exe", arguments);
         }
 
-        /// <summary>
-        /// starts the card stand-in on a free loopback port and waits until it listens,
-        /// since the program waits for ever on a card that isn't there
-        /// </summary>
-        void StartCard()
+        static int FreePort()
         {
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// starts the card stand-in on a free loopback port and waits until it listens,
+        /// since the program gives up on a card that isn't there
+        /// </summary>
+        void StartCard()
+        {
+            int port = FreePort();
             card = Start("stubs/RadioCard/bin/Debug/net48/RadioCard.exe", port.ToString());
             address = "127.0.0.1 " + port;
             for (int tries = 0; ; tries++)
@@ -90,6 +96,14 @@ namespace XmlRciNetDemo.Tests
             Process program = Program("127.0.0.1 4000");
             Type(program, "x");
             Assert.EndsWith("Sorry, no valid choice\n", program.StandardOutput.ReadToEnd());
+        }
+
+        [Fact]
+        public void ACardThatCantBeReachedEndsTheJob()
+        {
+            Process program = Program("127.0.0.1 " + FreePort());
+            Type(program, "l");
+            Assert.EndsWith("Sorry, the radio card can't be reached.\n", program.StandardOutput.ReadToEnd());
         }
 
         [Fact]

@@ -266,8 +266,7 @@ namespace XmlRciNetDemo
             }
             try
             {
-                int result = Console.Read();
-                return result;
+                return Console.Read();
             }
             finally
             {

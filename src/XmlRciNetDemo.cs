@@ -336,20 +336,20 @@ namespace XmlRciNetDemo
                     return;
                 }
 
-				string temp;
+				string logDirectory;
 				switch(result)
 				{
 					case "m":
 					{
 						Console.Write("Please enter path for log-directory: ");
-						temp = Console.ReadLine();
+						logDirectory = Console.ReadLine();
 
-						if(Directory.Exists(temp))
+						if(Directory.Exists(logDirectory))
 						{
 							// LogPath is used by plain string concatenation, so it must end in a
 							// separator before file names are appended.
-							if(!temp.EndsWith("\\")) temp += "\\";
-							xmlRciNetDemo.LogPath = temp;						
+							if(!logDirectory.EndsWith("\\")) logDirectory += "\\";
+							xmlRciNetDemo.LogPath = logDirectory;						
 							xmlRciNetDemo.GetMetaData();
 							// So that the process lasts three seconds
                             Thread.Sleep(3000);
